@@ -25,6 +25,11 @@ namespace XFileSearch
             conn.Open();
         }
 
+        public void Close()
+        {
+            conn.Close();
+        }
+
         public void Begin()
         {
             // Commit and Rollback act on the transaction from the latest Begin; calling either
@@ -50,12 +55,12 @@ namespace XFileSearch
         public void UpdateDir(string path, string name, DateTime date)
         {
             NpgsqlCommand cmd = new NpgsqlCommand("insert into filebase (prot, host, path, name, lower_name, ext, size, date) values(@proto,@host,@path,@name,@lowername,'',0,@date)", conn);
-            cmd.Parameters.Add("proto", proto);
-            cmd.Parameters.Add("host", host);
-            cmd.Parameters.Add("path", path);
-            cmd.Parameters.Add("name", name);
-            cmd.Parameters.Add("lowername", name.ToLowerInvariant());
-            cmd.Parameters.Add("date", date);
+            cmd.Parameters.AddWithValue("proto", proto);
+            cmd.Parameters.AddWithValue("host", host);
+            cmd.Parameters.AddWithValue("path", path);
+            cmd.Parameters.AddWithValue("name", name);
+            cmd.Parameters.AddWithValue("lowername", name.ToLowerInvariant());
+            cmd.Parameters.AddWithValue("date", date);
             try
             {
                 cmd.ExecuteNonQuery();
@@ -69,22 +74,22 @@ namespace XFileSearch
         public void UpdateFile(string path, string name, long size, DateTime date)
         {
             NpgsqlCommand cmd = new NpgsqlCommand("insert into filebase (prot, host, path, name, lower_name, ext, size, date) values(@proto,@host,@path,@name,@lowername,@ext,@size,@date)", conn);
-            cmd.Parameters.Add("proto", proto);
-            cmd.Parameters.Add("host", host);
-            cmd.Parameters.Add("path", path);
-            cmd.Parameters.Add("name", name);
-            cmd.Parameters.Add("lowername", name.ToLowerInvariant());
+            cmd.Parameters.AddWithValue("proto", proto);
+            cmd.Parameters.AddWithValue("host", host);
+            cmd.Parameters.AddWithValue("path", path);
+            cmd.Parameters.AddWithValue("name", name);
+            cmd.Parameters.AddWithValue("lowername", name.ToLowerInvariant());
             // The extension is the text after the last dot, lowercased, and only when that dot is
             // not the first character. "Report.PDF" gives "pdf", "a.tar.gz" gives "gz", and
             // ".profile" gives "".
             if (name.LastIndexOf(".")>0)
             {
-                cmd.Parameters.Add("ext", name.Substring(name.LastIndexOf(".") + 1).ToLowerInvariant());
+                cmd.Parameters.AddWithValue("ext", name.Substring(name.LastIndexOf(".") + 1).ToLowerInvariant());
             }
             else
-                cmd.Parameters.Add("ext", "");
-            cmd.Parameters.Add("size", size);
-            cmd.Parameters.Add("date", date);
+                cmd.Parameters.AddWithValue("ext", "");
+            cmd.Parameters.AddWithValue("size", size);
+            cmd.Parameters.AddWithValue("date", date);
             try
             {
                 cmd.ExecuteNonQuery();
@@ -103,9 +108,9 @@ namespace XFileSearch
         {
             List<string> res = new List<string>();
             NpgsqlCommand cmd = new NpgsqlCommand("select name from filebase where scanned='false' and host=@host and prot=@proto and path=@path", conn);
-            cmd.Parameters.Add("proto", proto);
-            cmd.Parameters.Add("host", host);
-            cmd.Parameters.Add("path", path);
+            cmd.Parameters.AddWithValue("proto", proto);
+            cmd.Parameters.AddWithValue("host", host);
+            cmd.Parameters.AddWithValue("path", path);
             try
             {
                 NpgsqlDataReader dr = cmd.ExecuteReader();
@@ -134,7 +139,7 @@ namespace XFileSearch
                 // запрос на выборку хоста по указанному протоколу
                 // с количеством ошибок подключения больше 0
                 NpgsqlCommand cmd = new NpgsqlCommand("SELECT host from hosts WHERE errors != 0 AND prot=@proto AND busy=false LIMIT 1", conn);
-                cmd.Parameters.Add("proto", proto);
+                cmd.Parameters.AddWithValue("proto", proto);
                 // выполнение запроса
                 object rows = cmd.ExecuteScalar();
                 //перевод результата БД к строковому типу
@@ -142,8 +147,8 @@ namespace XFileSearch
                 // запрос на установку пометки о исполнении задачи по указанному протоколу на указанном хосте
                 // пометка была установлена при выборе хостов
                 cmd = new NpgsqlCommand("update hosts set busy=true where host=@host and prot=@proto", conn);
-                cmd.Parameters.Add("proto", proto);
-                cmd.Parameters.Add("host", retval);
+                cmd.Parameters.AddWithValue("proto", proto);
+                cmd.Parameters.AddWithValue("host", retval);
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -161,7 +166,7 @@ namespace XFileSearch
             {
                 // запрос на выборку хоста по указанному протоколу
                 NpgsqlCommand cmd = new NpgsqlCommand("SELECT host from hosts WHERE prot=@proto AND busy=false LIMIT 1", conn);
-                cmd.Parameters.Add("proto", proto);
+                cmd.Parameters.AddWithValue("proto", proto);
                 // выполнение запроса
                 object rows = cmd.ExecuteScalar();
                 //перевод результата БД к строковому типу
@@ -169,8 +174,8 @@ namespace XFileSearch
                 // запрос на установку пометки о исполнении задачи по указанному протоколу на указанном хосте
                 // пометка была установлена при выборе хостов
                 cmd = new NpgsqlCommand("update hosts set busy=true where host=@host and prot=@proto", conn);
-                cmd.Parameters.Add("proto", proto);
-                cmd.Parameters.Add("host", retval);
+                cmd.Parameters.AddWithValue("proto", proto);
+                cmd.Parameters.AddWithValue("host", retval);
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -188,15 +193,16 @@ namespace XFileSearch
             {
                 rows.Add(rd["host"].ToString());
             }
+            rd.Close();
             return rows;
         }
 
         public void SetOnlineState(bool state)
         {
             NpgsqlCommand cmd = new NpgsqlCommand("update hosts set online=@state where host=@host and prot=@proto", conn);
-            cmd.Parameters.Add("proto", proto);
-            cmd.Parameters.Add("host", host);
-            cmd.Parameters.Add("state", state);
+            cmd.Parameters.AddWithValue("proto", proto);
+            cmd.Parameters.AddWithValue("host", host);
+            cmd.Parameters.AddWithValue("state", state);
             try
             {
                 cmd.ExecuteNonQuery();
@@ -213,8 +219,8 @@ namespace XFileSearch
         public void SetError()
         {
             NpgsqlCommand cmd = new NpgsqlCommand("update hosts set errors=errors+1 where host=@host and prot=@proto", conn);
-            cmd.Parameters.Add("proto", proto);
-            cmd.Parameters.Add("host", host);
+            cmd.Parameters.AddWithValue("proto", proto);
+            cmd.Parameters.AddWithValue("host", host);
             try
             {
                 cmd.ExecuteNonQuery();
@@ -248,8 +254,8 @@ namespace XFileSearch
             get
             {
                 NpgsqlCommand cmd = new NpgsqlCommand("SELECT recursive from hosts WHERE host=@host AND prot=@proto", conn);
-                cmd.Parameters.Add("proto", proto);
-                cmd.Parameters.Add("host", host);
+                cmd.Parameters.AddWithValue("proto", proto);
+                cmd.Parameters.AddWithValue("host", host);
                 try
                 {
                     m_recursionEnabled = (bool)cmd.ExecuteScalar();
@@ -263,9 +269,9 @@ namespace XFileSearch
             set
             {
                 NpgsqlCommand cmd = new NpgsqlCommand("UPDATE hosts SET recursive=@rec WHERE host=@host AND prot=@proto", conn);
-                cmd.Parameters.Add("proto", proto);
-                cmd.Parameters.Add("host", host);
-                cmd.Parameters.Add("rec", value);
+                cmd.Parameters.AddWithValue("proto", proto);
+                cmd.Parameters.AddWithValue("host", host);
+                cmd.Parameters.AddWithValue("rec", value);
                 try
                 {
                     cmd.ExecuteNonQuery();

@@ -60,7 +60,8 @@ namespace XFileSearch
             sendCommand("NLST -lAR");
 
             // если удачно, то код ответа должен быть равен либо 150, либо 125 (коды ftp)
-            if (!(retValue == 150 || retValue == 125))
+            // a short listing may bring 150 and the final 226 in one read, and readLine keeps the 226
+            if (!(retValue == 150 || retValue == 125 || retValue == 226))
                 throw new WebException(reply.Substring(4));
 
             // чтение ответа
@@ -84,7 +85,8 @@ namespace XFileSearch
             cSocket.Close();
 
             // прочитать последний ответ
-            readReply();
+            if (retValue != 226)
+                readReply();
 
             // если код отличается от 226 (получение успешно), то исключение
             if (retValue != 226)

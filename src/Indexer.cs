@@ -85,6 +85,11 @@ namespace XFileSearch
                     // error and is not retried folder by folder.
                     db.SetError();
                 }
+                catch (IOException e)
+                {
+                    // The server answered but did not let the crawler in; counted as unreachable.
+                    db.SetError();
+                }
 
                 if (!result)
                 {
@@ -109,6 +114,7 @@ namespace XFileSearch
                     {
                         db.SetHostsFree();
                     }
+                    db.Close();
                     break;
                 }
             }
@@ -216,7 +222,7 @@ namespace XFileSearch
                         }
                         else if (rex1.IsMatch(sws))
                             {
-                                directory = sws.Trim('.', ':');
+                                directory = "/" + sws.Trim('.', ':', '/');
                             }
                     }
 

@@ -42,6 +42,7 @@ namespace XFileSearch
                             dal.SetOnlineState(false);
                         }
                     }
+                    dal.Close();
                 }
                 finally
                 {
