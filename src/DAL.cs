@@ -118,6 +118,7 @@ namespace XFileSearch
                 {
                     res.Add(dr["name"].ToString());
                 }
+                dr.Close();
             }
             catch (Exception e)
             {

@@ -62,7 +62,10 @@ namespace XFileSearch
             // если удачно, то код ответа должен быть равен либо 150, либо 125 (коды ftp)
             // a short listing may bring 150 and the final 226 in one read, and readLine keeps the 226
             if (!(retValue == 150 || retValue == 125 || retValue == 226))
+            {
+                cSocket.Close();
                 throw new WebException(reply.Substring(4));
+            }
 
             // чтение ответа
             sb = new StringBuilder();
@@ -150,7 +153,10 @@ namespace XFileSearch
             sendCommand("NLST " + mask);
 
             if (!(retValue == 150 || retValue == 125))
+            {
+                cSocket.Close();
                 throw new IOException(reply.Substring(4));
+            }
 
             sb = new StringBuilder();
 
@@ -158,7 +164,7 @@ namespace XFileSearch
             {
                 bytes = cSocket.Receive(buffer, buffer.Length, 0);
                 sb.Append(transferEncoding.GetString(buffer, 0, bytes));
-                if (bytes < buffer.Length)
+                if (bytes < 1)
                     break;
             }
             string[] msg = sb.ToString().Split(seperator);
@@ -200,8 +206,9 @@ namespace XFileSearch
         {
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            // Connects to the first address that DNS returns.
-            IPEndPoint ep = new IPEndPoint(Dns.GetHostEntry(remoteHost).AddressList[0], remotePort);
+            // Connects to the first IPv4 address that DNS returns, as the socket and PASV are IPv4.
+            IPAddress[] addresses = Dns.GetHostEntry(remoteHost).AddressList;
+            IPEndPoint ep = new IPEndPoint(Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0], remotePort);
             
             // внимание - связанный блок, используется для мягкого прерывания в случае неудачного
             // подключения - истечение времени ожидания ~42 секунды 
@@ -211,6 +218,7 @@ namespace XFileSearch
             }
             catch (Exception)
             {
+                cleanup();
                 // Every connect failure surfaces as a SocketException, which Index counts through
                 // SetError.
                 throw new System.Net.Sockets.SocketException();
@@ -219,7 +227,7 @@ namespace XFileSearch
             readReply();
             if (retValue != 220)
             {
-                Close();
+                cleanup();
                 throw new IOException(reply.Substring(4));
             }
             if (debug) Console.WriteLine("USER " + remoteUser);
@@ -463,6 +471,7 @@ namespace XFileSearch
             }
             catch (Exception e)
             {
+                s.Close();
                 throw new IOException("Can't connect to remote server");
             }
 

@@ -69,8 +69,8 @@ namespace XFileSearch
                 try
                 {
                     // ListRecursive throws WebException when the server rejects the recursive
-                    // listing or returns too few lines, and that sends this host to the
-                    // folder-by-folder walk below.
+                    // listing, returns too few lines or has a line that fails to parse, and that
+                    // sends this host to the folder-by-folder walk below.
                     ListRecursive(baseUri, db);
                     db.SetOnlineState(true);
                 }
@@ -197,7 +197,7 @@ namespace XFileSearch
                             // assumed, so "Mar 5 14:30" gets this year at 14:30. With a year, the
                             // time is fixed at 12:12. DateTime.Parse reads the month abbreviation
                             // by the current culture, and a parse failure aborts the rest of the
-                            // listing through the catch below.
+                            // listing through the catch below, which hands the host to the walk.
                             if (m.Groups[5].Value.Contains(":"))
                             {
                                 dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", (DateTime.Now.Year).ToString(), m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
@@ -232,8 +232,10 @@ namespace XFileSearch
             }
             catch (Exception e)
             {
-                // The exception is not rethrown, so Index still marks the host online.
+                // A listing that cannot be read to the end goes to the folder-by-folder walk.
                 db.Rollback();
+                Console.WriteLine(e);
+                throw new WebException("Unreadable recursive directory listing", e);
             }
         }
 
@@ -328,7 +330,7 @@ namespace XFileSearch
                     }
                 }
             }
-            catch (WebException e)
+            catch (Exception e)
             {
                 // Only this folder is abandoned; the parent's loop goes on with its other
                 // subfolders.
@@ -357,7 +359,7 @@ namespace XFileSearch
             {
                 Console.WriteLine(String.Format("{0} -> {1}", mo.Properties["Name"].Value, mo.Properties["Path"].Value));
             }
-            mc.Delete();
+            mc.Dispose();
 
         }
     }

@@ -26,6 +26,10 @@ namespace XFileSearch
             // Pressing Enter returns from Main, which ends the process because timer callbacks run
             // on background pool threads.
             Console.ReadLine();
+            // Keeps the timers from being collected while Main waits.
+            GC.KeepAlive(statusCheckTimer);
+            GC.KeepAlive(crawlerFullTimer);
+            GC.KeepAlive(crawlerIncTimer);
         }
 
 

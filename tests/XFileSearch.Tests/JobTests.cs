@@ -4,7 +4,9 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Npgsql;
 using Xunit;
@@ -31,6 +33,19 @@ namespace XFileSearch.Tests
             Directory.CreateDirectory(Root + "/tree");
             StartServer("127.0.0.1", "YES");
             StartServer("127.0.0.2", "NO");
+            // A full server on 127.0.0.4 greets with 421 and closes its side, so the client reads
+            // the end of the stream.
+            TcpListener busy = new TcpListener(IPAddress.Parse("127.0.0.4"), 21);
+            busy.Start();
+            new Thread(() =>
+            {
+                for (; ; )
+                {
+                    Socket s = busy.AcceptSocket();
+                    s.Send(Encoding.ASCII.GetBytes("421 Too many users.\r\n"));
+                    s.Shutdown(SocketShutdown.Send);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private void StartServer(string address, string anonymous)
@@ -170,9 +185,9 @@ namespace XFileSearch.Tests
         public void HostsThatCannotBeReachedOrLoggedInToCountAnError()
         {
             ftp.Serve(0);
-            Hosts("127.0.0.9", "127.0.0.2", "localhost");
+            Hosts("127.0.0.9", "127.0.0.2", "127.0.0.4", "localhost");
             Round("full");
-            foreach (string h in new[] { "127.0.0.9", "127.0.0.2" })
+            foreach (string h in new[] { "127.0.0.9", "127.0.0.2", "127.0.0.4" })
             {
                 Assert.Equal(1, Host(h, "errors"));
                 Assert.Equal(false, Host(h, "busy"));
