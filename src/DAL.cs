@@ -13,7 +13,7 @@ namespace XFileSearch
     public class DAL
     {
         private NpgsqlConnection conn;
-        private NpgsqlTransaction t;
+        private NpgsqlTransaction transaction;
         private bool m_recursionEnabled;
 
         public string host;
@@ -34,17 +34,17 @@ namespace XFileSearch
         {
             // Commit and Rollback act on the transaction from the latest Begin; calling either
             // before any Begin throws NullReferenceException.
-            t = conn.BeginTransaction();
+            transaction = conn.BeginTransaction();
         }
 
         public void Commit()
         {
-            t.Commit();
+            transaction.Commit();
         }
 
         public void Rollback()
         {
-            t.Rollback();
+            transaction.Rollback();
         }
 
 

@@ -369,7 +369,7 @@ namespace XFileSearch
         private void sendCommand(string command)
         {
             // Commands end with CRLF and use the same encoding as the replies.
-            Byte[] cmdBytes = transferEncoding.GetBytes((command + "\r\n").ToCharArray());
+            Byte[] cmdBytes = transferEncoding.GetBytes(command + "\r\n");
             clientSocket.Send(cmdBytes, cmdBytes.Length, 0);
             readReply();
         }
@@ -409,14 +409,12 @@ namespace XFileSearch
             ipAddress = reply.Substring(index1 + 1, index2 - index1 - 1);
             
             
-            parts = new int[6];
-
             len = ipAddress.Length;
             int partCount = 0;
 
             for (int i = 0; i < len; i++)
             {
-                char ch1 = Char.Parse(ipAddress.Substring(i,1));
+                char ch1 = ipAddress[i];
 
                 if (Char.IsDigit(ch1))
                     partialIP += ch1;

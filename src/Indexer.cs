@@ -200,7 +200,7 @@ namespace XFileSearch
                             // listing through the catch below, which hands the host to the walk.
                             if (m.Groups[5].Value.Contains(":"))
                             {
-                                dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", (DateTime.Now.Year).ToString(), m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
+                                dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", DateTime.Now.Year, m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
                             }
                             else
                             {
@@ -272,7 +272,7 @@ namespace XFileSearch
 
                 string resultlist = sr.ReadToEnd();
 
-                if (sr != null) sr.Close();
+                sr.Close();
                 res.Close();
 
                 MatchCollection Lines = rex.Matches(resultlist);
@@ -288,7 +288,7 @@ namespace XFileSearch
 
                         if (m.Groups[5].Value.Contains(":"))
                         {
-                            dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", (DateTime.Now.Year).ToString(), m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
+                            dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", DateTime.Now.Year, m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
                         }
                         else
                         {
@@ -303,7 +303,7 @@ namespace XFileSearch
                     {
                         if (m.Groups[5].Value.Contains(":"))
                         {
-                            dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", (DateTime.Now.Year).ToString(), m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
+                            dt = DateTime.Parse(String.Format("{0}-{1}-{2} {3}", DateTime.Now.Year, m.Groups[3].Value, m.Groups[4].Value, m.Groups[5].Value));
                         }
                         else
                         {
