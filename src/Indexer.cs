@@ -159,7 +159,7 @@ namespace XFileSearch
 
             // Matches a folder header line of the recursive listing. For example, "./pub/docs:"
             // trimmed of dots and colons becomes "/pub/docs".
-            Regex rex1 = new Regex(@"^\.*(.+):$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+            Regex headerRex = new Regex(@"^\.*(.+):$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
             // Rows before the first header belong to the root.
             string directory = "/";
@@ -220,7 +220,7 @@ namespace XFileSearch
                             }
 
                         }
-                        else if (rex1.IsMatch(sws))
+                        else if (headerRex.IsMatch(sws))
                             {
                                 directory = "/" + sws.Trim('.', ':', '/');
                             }
